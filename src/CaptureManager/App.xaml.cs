@@ -44,6 +44,23 @@ namespace Calbevex.BELVIZA.CaptureManager
       }
     }
 
+    /// <summary>
+    /// One copy at a time: when another copy of the program runs, this one shuts down without
+    /// creating its window.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+      base.OnStartup(e);
+      if (SingleAppInstance.IsAlreadyRunning())
+      {
+        Shutdown();
+      }
+      else
+      {
+        StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
+      }
+    }
+
     private void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
     {
       Log.WriteError(this.GetType() + " - TaskScheduler_UnobservedTaskException" + Environment.NewLine + e.Exception.Message + Environment.NewLine + e.Exception.StackTrace);

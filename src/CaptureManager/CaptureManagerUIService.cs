@@ -147,15 +147,15 @@ namespace Calbevex.BELVIZA.CaptureManager
 
     public string GetWorkflowResult(string activityName, string propertyName)
     {
+      if (CurrentWorkflow == null)
+      {
+        string message = Strings.WorkflowIsNotLoaded;
+        LogError("GetWorkflowResult(): " + message);
+        throw new FaultException("GetWorkflowResult(): " + message);
+      }
+
       try
       {
-        if (CurrentWorkflow == null)
-        {
-          string message = Strings.WorkflowIsNotLoaded;
-          LogError("GetWorkflowResult(): " + message);
-          throw new FaultException("GetWorkflowResult(): " + message);
-        }
-
         // A cancelled workflow yields an empty string rather than an error, so callers cannot tell
         // cancellation from an empty value.
         if (CurrentWorkflow.IsCancelled)

@@ -22,7 +22,6 @@ using System.Drawing;
 using Calbevex.BELVIZA.Utilities;
 using Calbevex.BELVIZA.Utilities.JWT;
 using Calbevex.BELVIZA.Licensing;
-using Calbevex.BELVIZA.i10n;
 using Calbevex.BELVIZA.API;
 using Calbevex.BELVIZA.API.Entities;
 
@@ -31,6 +30,7 @@ using System.ServiceModel.Description;
 using System.CodeDom.Compiler;
 using System.IdentityModel.Selectors;
 
+using License = Calbevex.BELVIZA.Licensing.License;
 using static Calbevex.BELVIZA.Licensing.LicenseMessageServer;
 
 namespace Calbevex.BELVIZA.CaptureManager {
@@ -102,7 +102,7 @@ namespace Calbevex.BELVIZA.CaptureManager {
                 WindowState = WindowState.Normal;
             } catch(Exception ex) {
                 Log.WriteError(ex);
-                StatusBox.Text = SR.GetString("Error: " + ex.Message);
+                StatusBox.Text = SR.GetString("Error") + ": " + ex.Message;
             }
         }
 
@@ -292,7 +292,7 @@ namespace Calbevex.BELVIZA.CaptureManager {
                 store2.Close();
 
             } catch(CryptographicException ex) {
-                Log.WriteInformation(Calbevex.BELVIZA.i10n.LocalLanguages.LocalLang.CertificateError + ex.Message);
+                Log.WriteInformation(Strings.CertificateError + ex.Message);
             }
         }
 
@@ -362,7 +362,7 @@ namespace Calbevex.BELVIZA.CaptureManager {
 
             } catch(Exception ex) {
                 Log.WriteError("LoadCerts");
-                Log.WriteError(Calbevex.BELVIZA.i10n.LocalLanguages.LocalLang.CertificateError + ex.Message);
+                Log.WriteError(Strings.CertificateError + ex.Message);
             }
                         
         }
@@ -458,6 +458,9 @@ namespace Calbevex.BELVIZA.CaptureManager {
 
             bind.Security.Mode = BasicHttpSecurityMode.Transport;
             bind.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
+            // Clients present the local certificate, the copy that LoadCerts puts in the current-user store.
+            _serviceHost.Credentials.ClientCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.Custom;
+            _serviceHost.Credentials.ClientCertificate.Authentication.CustomCertificateValidator = new CMX509CertificateValidator(GetCertificate(ConfigurationManager.AppSettings["certificate"]).Thumbprint);
             var ep = _serviceHost.AddServiceEndpoint(typeof(ICaptureManagerUI), bind, "");
             // JWT validation is added only in mutual-authentication mode.
             if(_licenseMode.Equals("MA", StringComparison.InvariantCultureIgnoreCase)) {
@@ -717,7 +720,7 @@ namespace Calbevex.BELVIZA.CaptureManager {
         }
 
         private void GetProductKeys(CancellationToken ctpk) {
-            RefreshProductKeysOnReconnect();
+            Task.Factory.StartNew(() => RefreshProductKeysOnReconnect());
 
             // The default poll is every two minutes. With the cache enabled it is
             // CacheIntervalInHours hours, for example 4 hours when the interval is 4.
