@@ -21,6 +21,18 @@ namespace Calbevex.BELVIZA.Utilities.JWT
   public class JwtValidationEndpointBehavior : IEndpointBehavior, IDispatchMessageInspector
   {
     private const string BearerPrefix = "Bearer ";
+    private readonly TokenValidationParameters ValidationParameters;
+
+    public JwtValidationEndpointBehavior()
+    {
+      var certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["certificate"]));
+      ValidationParameters = new TokenValidationParameters
+      {
+        IssuerSigningKey = new X509SecurityKey(certificate),
+        ValidateIssuer = false,
+        ValidateAudience = false
+      };
+    }
 
     public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
     {
@@ -55,15 +67,8 @@ namespace Calbevex.BELVIZA.Utilities.JWT
 
       try
       {
-        var certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["certificate"]));
-        var parameters = new TokenValidationParameters
-        {
-          IssuerSigningKey = new X509SecurityKey(certificate),
-          ValidateIssuer = false,
-          ValidateAudience = false
-        };
         SecurityToken token;
-        new JwtSecurityTokenHandler().ValidateToken(authorization.Substring(BearerPrefix.Length).Trim(), parameters, out token);
+        new JwtSecurityTokenHandler().ValidateToken(authorization.Substring(BearerPrefix.Length).Trim(), ValidationParameters, out token);
       }
       catch (Exception ex)
       {
