@@ -68,7 +68,8 @@ namespace Calbevex.BELVIZA.CaptureManager
       // The restart is registered before Shutdown so the task already exists when this process
       // exits.
       RestartTask();
-      App.Current.Shutdown();
+      // This event is raised on the finalizer thread, and Shutdown must run on the UI thread.
+      App.Current.Dispatcher.BeginInvoke(new System.Action(() => App.Current.Shutdown()));
     }
 
     /// <summary>
@@ -145,9 +146,8 @@ namespace Calbevex.BELVIZA.CaptureManager
         // sortable format, for example "2000-01-01T12:00:00  Restart Plugin Service Scheduled at:
         // 2000-01-01T12:00:29".
         File.AppendAllText(Path.Combine(Environment.CurrentDirectory, "Calbevex.BELVIZA.Service.Recovery.txt"), String.Format("{0:s}  Restart Plugin Service Scheduled at: {1:s}" + Environment.NewLine, DateTime.Now, time));
-        // Environment.CommandLine is the whole command line, including any arguments, and it is
-        // passed as the program path with no separate arguments.
-        td.Actions.Add(new ExecAction(Environment.CommandLine, null, Environment.CurrentDirectory));
+        // The program file itself is relaunched, with no arguments.
+        td.Actions.Add(new ExecAction(Process.GetCurrentProcess().MainModule.FileName, null, Environment.CurrentDirectory));
         // Registering under a fixed name replaces any earlier recovery task of the same name
         // instead of adding another.
         ts.RootFolder.RegisterTaskDefinition(@"Calbevex Service Recovery", td);

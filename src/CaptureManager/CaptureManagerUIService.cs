@@ -169,7 +169,8 @@ namespace Calbevex.BELVIZA.CaptureManager
           // Byte arrays are sent as Base64 text, e.g. bytes 1,2,3 become "AQID".
           result = Convert.ToBase64String((byte[])result);
         }
-        return result.ToString();
+        // A result with no value is read as empty, as a cancelled workflow's is.
+        return result == null ? string.Empty : result.ToString();
       }
       catch (Exception ex)
       {

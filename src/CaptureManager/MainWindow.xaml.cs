@@ -715,12 +715,13 @@ namespace Calbevex.BELVIZA.CaptureManager {
             }
 
             if(License.Expired()) {
-                ShutdownService();
+                // ShutdownService touches the tray icon and the status box, which belong to the UI thread.
+                Dispatcher.Invoke(ShutdownService);
             }
         }
 
         private void GetProductKeys(CancellationToken ctpk) {
-            Task.Factory.StartNew(() => RefreshProductKeysOnReconnect());
+            Task.Factory.StartNew(() => RefreshProductKeysOnReconnect(ctpk), ctpk);
 
             // The default poll is every two minutes. With the cache enabled it is
             // CacheIntervalInHours hours, for example 4 hours when the interval is 4.
@@ -735,8 +736,8 @@ namespace Calbevex.BELVIZA.CaptureManager {
             }
         }
 
-        private void RefreshProductKeysOnReconnect() {
-            while(true) {
+        private void RefreshProductKeysOnReconnect(CancellationToken ctpk) {
+            while(!ctpk.IsCancellationRequested) {
                 // RefreshProductKeys is a static flag that outside code can set. It is checked
                 // every two minutes and cleared after the refresh.
                 if(RefreshProductKeys) {

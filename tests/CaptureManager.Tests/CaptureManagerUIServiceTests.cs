@@ -1,5 +1,7 @@
+using System.Reflection;
 using System.ServiceModel;
 using Calbevex.BELVIZA.CaptureManager;
+using Calbevex.BELVIZA.Core;
 using Xunit;
 
 namespace CaptureManager.Tests
@@ -15,6 +17,21 @@ namespace CaptureManager.Tests
       Assert.Equal("ExecuteWorkflow(): Workflow is not loaded.", Assert.Throws<FaultException>(() => service.ExecuteWorkflow()).Message);
       Assert.Equal("GetWorkflowResult(): Workflow is not loaded.", Assert.Throws<FaultException>(() => service.GetWorkflowResult("Photo", "Width")).Message);
       Assert.Equal("GetWorkflowResults(): Workflow is not loaded.", Assert.Throws<FaultException>(() => service.GetWorkflowResults()).Message);
+    }
+
+    /// <summary>
+    /// The workflow is set as LoadWorkflow sets it; LoadWorkflow itself names MainWindow, which
+    /// Mono cannot compile.
+    /// </summary>
+    [Fact]
+    public void AResultWithNoValueIsReadAsEmpty()
+    {
+      var service = new CaptureManagerUIService();
+      typeof(CaptureManagerUIService).GetField("CurrentWorkflow", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, Server.Instance.GetWorkflow("Capture"));
+      service.AddWorkflowParameter("Photo", "Caption", null);
+      service.ExecuteWorkflow();
+
+      Assert.Equal(string.Empty, service.GetWorkflowResult("Photo", "Caption"));
     }
   }
 }
