@@ -700,8 +700,8 @@ namespace Calbevex.BELVIZA.CaptureManager {
 
             while(!License.Expired() && !ct.IsCancellationRequested) {
                 if(!notifyLicenseThirtyMinutes && !License.HasRemainingTime(30)) {
-                    // 0x7530 is the balloon timeout in milliseconds, that is 30000 ms.
-                    _notifyIcon.ShowBalloonTip(0x7530, Strings.LicenseExpirationTitle, String.Format(Strings.LicenseExpirationDate, License.GetExpireDate().ToString()), System.Windows.Forms.ToolTipIcon.Warning);
+                    // The balloon timeout is in milliseconds.
+                    _notifyIcon.ShowBalloonTip(30000, Strings.LicenseExpirationTitle, String.Format(Strings.LicenseExpirationDate, License.GetExpireDate().ToString()), System.Windows.Forms.ToolTipIcon.Warning);
                     notifyLicenseThirtyMinutes = true;
                     timestamp = DateTime.Now;
                 }
