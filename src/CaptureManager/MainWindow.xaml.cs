@@ -449,12 +449,12 @@ namespace Calbevex.BELVIZA.CaptureManager {
             bind.MaxReceivedMessageSize = DefaultMaxMessageSize;
             bind.MaxBufferPoolSize = DefaultMaxMessageSize;
             bind.MaxBufferSize = DefaultMaxMessageSize;
-            var _quotasSoapBinding = new XmlDictionaryReaderQuotas();
-            _quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
-            _quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
-            bind.ReaderQuotas = _quotasSoapBinding;
+            var quotasSoapBinding = new XmlDictionaryReaderQuotas();
+            quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
+            quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
+            bind.ReaderQuotas = quotasSoapBinding;
 
             bind.Security.Mode = BasicHttpSecurityMode.Transport;
             bind.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
@@ -492,12 +492,12 @@ namespace Calbevex.BELVIZA.CaptureManager {
             bind.MaxReceivedMessageSize = DefaultMaxMessageSize;
             bind.MaxBufferPoolSize = DefaultMaxMessageSize;
             bind.MaxBufferSize = DefaultMaxMessageSize;
-            var _quotasSoapBinding = new XmlDictionaryReaderQuotas();
-            _quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
-            _quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
-            bind.ReaderQuotas = _quotasSoapBinding;
+            var quotasSoapBinding = new XmlDictionaryReaderQuotas();
+            quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
+            quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
+            bind.ReaderQuotas = quotasSoapBinding;
             var ep = _serviceHost.AddServiceEndpoint(typeof(ICaptureManagerUI), bind, "");
 
             if(_licenseMode.Equals("MA", StringComparison.InvariantCultureIgnoreCase)) {
@@ -526,12 +526,12 @@ namespace Calbevex.BELVIZA.CaptureManager {
             var bind = new NetTcpBinding();
             bind.MaxReceivedMessageSize = DefaultMaxMessageSize;
             bind.MaxBufferPoolSize = DefaultMaxMessageSize;
-            var _quotasSoapBinding = new XmlDictionaryReaderQuotas();
-            _quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
-            _quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
-            bind.ReaderQuotas = _quotasSoapBinding;
+            var quotasSoapBinding = new XmlDictionaryReaderQuotas();
+            quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
+            quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
+            bind.ReaderQuotas = quotasSoapBinding;
             _serviceHost.AddServiceEndpoint(typeof(ICaptureManagerUI), bind, "");
 
             _serviceHost.Open();
@@ -543,12 +543,12 @@ namespace Calbevex.BELVIZA.CaptureManager {
             var bind = new NetNamedPipeBinding();
             bind.MaxReceivedMessageSize = DefaultMaxMessageSize;
             bind.MaxBufferPoolSize = DefaultMaxMessageSize;
-            var _quotasSoapBinding = new XmlDictionaryReaderQuotas();
-            _quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
-            _quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
-            _quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
-            bind.ReaderQuotas = _quotasSoapBinding;
+            var quotasSoapBinding = new XmlDictionaryReaderQuotas();
+            quotasSoapBinding.MaxArrayLength = DefaultMaxMessageSize; // this defines soap:string arrays
+            quotasSoapBinding.MaxStringContentLength = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxBytesPerRead = DefaultMaxMessageSize;
+            quotasSoapBinding.MaxNameTableCharCount = DefaultMaxMessageSize;
+            bind.ReaderQuotas = quotasSoapBinding;
             _serviceHost.AddServiceEndpoint(typeof(ICaptureManagerUI), bind, "");
 
             ServiceMetadataBehavior mb = new ServiceMetadataBehavior();
