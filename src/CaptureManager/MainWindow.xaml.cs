@@ -283,13 +283,13 @@ namespace Calbevex.BELVIZA.CaptureManager {
                     }
                 }
 
-                var store2 = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                var userStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
-                store2.Open(OpenFlags.ReadWrite);
-                if(store2.Certificates.Contains(localCertificate)) {
-                    store2.Remove(localCertificate);
+                userStore.Open(OpenFlags.ReadWrite);
+                if(userStore.Certificates.Contains(localCertificate)) {
+                    userStore.Remove(localCertificate);
                 }
-                store2.Close();
+                userStore.Close();
 
             } catch(CryptographicException ex) {
                 Log.WriteInformation(Strings.CertificateError + ex.Message);
@@ -351,13 +351,13 @@ namespace Calbevex.BELVIZA.CaptureManager {
 
                 // The current-user store gets its own copy of the local certificate.
                 // ShutdownService removes it again.
-                var store2 = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                var userStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
-                store2.Open(OpenFlags.ReadWrite);
-                if(!store2.Certificates.Contains(localCertificate)) {
-                    store2.Add(localCertificate);
+                userStore.Open(OpenFlags.ReadWrite);
+                if(!userStore.Certificates.Contains(localCertificate)) {
+                    userStore.Add(localCertificate);
                 }
-                store2.Close();
+                userStore.Close();
 
 
             } catch(Exception ex) {
