@@ -196,8 +196,7 @@ namespace Calbevex.BELVIZA.CaptureManager
       Dictionary<string, string> resultDictionary = new Dictionary<string, string>();
       try
       {
-        Dictionary<string, object> resultsDictionary = CurrentWorkflow.Results;
-        foreach (var resultsPair in resultsDictionary)
+        foreach (var resultsPair in CurrentWorkflow.Results)
         {
           // Null values are skipped, so a key with a null result is absent from the returned
           // dictionary.
